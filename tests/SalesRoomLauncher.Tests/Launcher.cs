@@ -32,6 +32,7 @@ namespace SalesRoomLauncher.Tests
         static Control control;
 
         public readonly string Dir;
+        readonly bool main;
         readonly ManualResetEventSlim ended = new ManualResetEventSlim();
 
         static Launcher()
@@ -65,6 +66,7 @@ namespace SalesRoomLauncher.Tests
         // config: launcher-config.json's text, or null for none; files: what to copy in from stubs/.
         public Launcher(string config, bool main = false, params string[] files)
         {
+            this.main = main;
             Dir = main ? AppDomain.CurrentDomain.BaseDirectory : Directory.CreateDirectory(Path.GetTempPath() + Guid.NewGuid()).FullName;
             File.Delete(Calls);
             File.Delete(Path.Combine(Dir, "launcher-config.json"));
@@ -121,7 +123,7 @@ namespace SalesRoomLauncher.Tests
         public void Dispose()
         {
             if (!ended.IsSet) Exit();
-            if (Dir.StartsWith(Path.GetTempPath())) Directory.Delete(Dir, true);
+            if (!main) Directory.Delete(Dir, true);
         }
 
         // The lines the doubles wrote, once there are count of them.
