@@ -51,7 +51,6 @@ namespace SalesRoomLauncher.Tests
             {
                 Assert.Null(launcher.Click("Wi-Fi / LAN URL"));
                 Assert.Equal(Network("primaryLocalUrl"), launcher.Clipboard);
-                launcher.Exit();
             }
             using (var launcher = new Launcher(null))
             using (var server = new HttpListener())

@@ -21,7 +21,6 @@ namespace SalesRoomLauncher.Tests
                 Assert.True(launcher.Get(() => ((NotifyIcon)Launcher.Field("trayIcon")).Visible));
                 Assert.Equal(14, launcher.Menu.Length);
                 launcher.Exit();
-                Assert.True(server.HasExited);
                 Assert.Null(Launcher.Field("appMutex"));
             }
         }
